@@ -58,7 +58,7 @@ namespace BepInEx.Configuration
         public string Section { get; internal set; }
         public string Key { get; internal set; }
         public string Description { get; internal set; }
-        internal ConfigFile File;
+        public ConfigFile ConfigFile { get; internal set; }
         public abstract string GetSerializedValue();
         /// <summary>Sets the value from its text, as a config manager does.</summary>
         public abstract void SetSerializedValue(string value);
@@ -86,7 +86,7 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                File.Save();
+                ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -126,7 +126,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             if (_saved.TryGetValue(section + "." + key, out var text))
                 try { value = (T)ConfigEntryBase.Parse(typeof(T), text); } catch (FormatException) { }
-            var entry = new ConfigEntry<T>(value) { Section = section, Key = key, Description = description, File = this };
+            var entry = new ConfigEntry<T>(value) { Section = section, Key = key, Description = description, ConfigFile = this };
             _entries.Add(entry);
             if (_saveOnInit) Save();
             return entry;
