@@ -59,7 +59,7 @@ namespace LethalBotsWheel.Example
                     {
                         case "press": Button(a[1]).Press(); return true;
                         case "release": Button(a[1]).Release(); return true;
-                        case "tap": var b = Button(a[1]); b.Press(); w.Frames(1); b.Release(); return true;
+                        case "tap": var b = Button(a[1]); b.Press(); w.Frames(1); b.Release(); w.Frames(1); return true;
                         case "scroll": w.Mouse.scroll.Add(new Vector2(0f, F(a[1]))); return true;
                         case "frames": w.Frames(int.Parse(a[1], CultureInfo.InvariantCulture)); return true;
                         case "wait": w.Wait(F(a[1])); return true;
