@@ -10,7 +10,6 @@ namespace LethalBotsWheel.Tests
     {
         /// <summary>Scrolls the open wheel's target up n times: All Bots, Carol, Bob, ...</summary>
         void ScrollUp(int n) { for (int i = 0; i < n; i++) { W.Frames(8); W.Mouse.scroll.Add(new Vector2(0f, 1f)); W.Frames(1); } }
-        void RightClick() { W.Mouse.rightButton.Press(); W.Frames(1); W.Mouse.rightButton.Release(); W.Frames(1); }
         static string[] Greyed() { return Engine.Drawn.Where(d => d.Text != null && d.TextColor.r == 0.45f).Select(d => d.Text).ToArray(); }
 
         [Fact]
@@ -23,7 +22,7 @@ namespace LethalBotsWheel.Tests
             var before = W.Bots.Select(b => b.State).ToList();
             Load();
             var ship = new GameObject("ItemDropship").AddComponent<ItemDropship>();
-            Press(Key.V); RightClick(); RightClick(); Tap(Key.Digit1); Release(Key.V);
+            Press(Key.V); Click(W.Mouse.rightButton); Click(W.Mouse.rightButton); Tap(Key.Digit1); Release(Key.V);
 
             W.Wait(2f);   // the drop ship hasn't landed yet: nobody moves
             Assert.Equal(before, W.Bots.Select(b => b.State));

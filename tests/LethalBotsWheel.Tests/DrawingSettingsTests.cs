@@ -12,7 +12,6 @@ namespace LethalBotsWheel.Tests
     {
         /// <summary>The drawn texts without their rich-text colour tags.</summary>
         string[] Shown() { return Labels().Select(t => Regex.Replace(t, "<[^>]*>", "")).ToArray(); }
-        void RightClick() { W.Mouse.rightButton.Press(); W.Frames(1); W.Mouse.rightButton.Release(); W.Frames(1); }
 
         [Fact]
         public void TexturedWheel_BaseHighlightChips_CenterTargetCounterHints()
@@ -81,7 +80,7 @@ namespace LethalBotsWheel.Tests
             Assert.Contains("Couldn't parse OpenKey 'gee', defaulting to V.", Out.ToString());
             Assert.Contains("couldn't parse bind 'rite', disabling it.", Out.ToString());
             Press(Key.V);
-            RightClick();   // the old page button no longer flips
+            Click(W.Mouse.rightButton);   // the old page button no longer flips
             Assert.Contains("TARGET 1 / 5    ·    PAGE 1 / 3", Shown());
             Assert.Contains("Scroll target", Shown());
             Assert.DoesNotContain(Shown(), t => t.Contains("page"));

@@ -27,7 +27,6 @@ namespace LethalBotsWheel.Tests
 
         /// <summary>One scroll notch, after the wheel's 0.12 s scroll pause has passed.</summary>
         protected void Scroll(float y) { W.Frames(8); W.Mouse.scroll.Add(new Vector2(0f, y)); W.Frames(1); }
-        protected void Click(ButtonControl b) { b.Press(); W.Frames(1); b.Release(); W.Frames(1); }
         protected ButtonControl Control(string n)
         {
             var m = W.Mouse;

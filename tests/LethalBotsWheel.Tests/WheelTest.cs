@@ -6,6 +6,7 @@ using Lanbevik.LethalBotsWheel;
 using LethalBotsWheel.Example;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using Xunit;
 
 // Plugin.Instance, the devices, time and the Harmony patches are static: one test at a time.
@@ -49,6 +50,7 @@ namespace LethalBotsWheel.Tests
         protected void Press(Key k) { W.Keyboard[k].Press(); W.Frames(1); }
         protected void Release(Key k) { W.Keyboard[k].Release(); W.Frames(1); }
         protected void Tap(Key k) { Press(k); Release(k); }
+        protected void Click(ButtonControl b) { b.Press(); W.Frames(1); b.Release(); W.Frames(1); }
         protected void Move(float dx, float dy) { W.Mouse.delta.Add(new Vector2(dx, dy)); W.Frames(1); }
 
         /// <summary>Holds V (the default OpenKey), points the cursor up and to the right by the
