@@ -51,6 +51,8 @@ namespace UnityEngine.InputSystem
         {
             get
             {
+                // A keyboard has no key None and none outside the Key names.
+                if (key == Key.None || !Enum.IsDefined(typeof(Key), key)) throw new ArgumentOutOfRangeException(nameof(key));
                 if (!_keys.TryGetValue(key, out var k)) _keys[key] = k = new KeyControl();
                 return k;
             }

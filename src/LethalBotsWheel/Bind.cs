@@ -35,9 +35,9 @@ namespace Lanbevik.LethalBotsWheel
                 case "mouse1": case "mb1": case "left": case "mouseleft": _k = Kind.MLeft; return;
                 case "mouse2": case "mb2": case "right": case "mouseright": _k = Kind.MRight; return;
             }
-            // TryParse also accepts numeric strings, so a value like "5" becomes whatever Key has
-            // that number rather than being rejected.
-            if (Enum.TryParse(s, true, out Key parsed)) { _k = Kind.Keyboard; _key = parsed; return; }
+            // Only a Key name counts: TryParse alone would also take a number such as "5" as
+            // whatever Key has that value.
+            if (Enum.TryParse(s, true, out Key parsed) && Array.Exists(Enum.GetNames(typeof(Key)), n => string.Equals(n, s, StringComparison.OrdinalIgnoreCase))) { _k = Kind.Keyboard; _key = parsed; return; }
             // Otherwise (typo, garbage value, unknown name), fall back to "no key" instead
             // of throwing.
             if (Plugin.Log != null) Plugin.Log.LogWarning("LethalBotsWheel: couldn't parse bind '" + s + "', disabling it.");

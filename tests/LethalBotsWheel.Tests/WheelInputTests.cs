@@ -268,6 +268,8 @@ namespace LethalBotsWheel.Tests
         [InlineData("mouse2", "right")]
         [InlineData("leftalt", "LeftAlt")]
         [InlineData("Bogus", "V")]
+        [InlineData("1", "V")]
+        [InlineData("none", "V")]
         public void OpenKey_MouseAliasesAndKeyNames_BadNameFallsBackToV(string value, string button)
         {
             Load();
@@ -277,7 +279,7 @@ namespace LethalBotsWheel.Tests
             Release(Key.V);
             Control(button).Press(); W.Frames(1);
             Assert.True(IsOpen);
-            Assert.Equal(button == "V", Out.ToString().Contains("Couldn't parse OpenKey 'bogus', defaulting to V."));
+            Assert.Equal(button == "V", Out.ToString().Contains("Couldn't parse OpenKey '" + value.ToLower() + "', defaulting to V."));
         }
 
         [Theory]
@@ -288,6 +290,7 @@ namespace LethalBotsWheel.Tests
         [InlineData("back", "back", "Mouse4")]
         [InlineData("f5", "F5", "F5")]
         [InlineData("nope", null, null)]
+        [InlineData("0", null, null)]
         public void PageBind_Parses_LabelShownInHint(string value, string button, string label)
         {
             Load();
@@ -297,7 +300,7 @@ namespace LethalBotsWheel.Tests
             Assert.Equal(button != null, Labels().Contains("Transfer"));
             if (label == null) Assert.DoesNotContain("page", Hint);
             else Assert.EndsWith(">" + label + "</color> <color=#464F5A>page</color>", Hint);
-            Assert.Equal(value == "nope", Out.ToString().Contains("couldn't parse bind 'nope', disabling it."));
+            Assert.Equal(value == "nope" || value == "0", Out.ToString().Contains("couldn't parse bind '" + value + "', disabling it."));
         }
     }
 }
