@@ -1253,9 +1253,9 @@ namespace Lanbevik.LethalBotsWheel
             // Always sends the WHOLE crew, whatever target is selected.
             var all = OwnedBots();
             if (all == null || all.Length == 0) return;
-            // A second press restarts the routine. The older run's saved states are replaced when
-            // the new run clears the list.
-            if (_collectLatchCo != null) StopCoroutine(_collectLatchCo);
+            // A second press restarts the routine. The older run's bots get their saved states
+            // back first, so the new run saves those and not the collect states.
+            if (_collectLatchCo != null) { StopCoroutine(_collectLatchCo); RestoreAfterCollect(); }
             _collectLatchCo = StartCoroutine(CollectRoutine(all));
         }
 

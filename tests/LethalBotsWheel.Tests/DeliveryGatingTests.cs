@@ -30,6 +30,8 @@ namespace LethalBotsWheel.Tests
             W.Wait(5f);
             Assert.All(W.Bots, b => Assert.IsType<CollectPurchasedItemsState>(b.State));
             Assert.True(CollectPurchasedItemsState.CollectDeliveredItems);
+            Press(Key.V); Tap(Key.Digit1); Release(Key.V);   // pressed again: the run restarts, saved states kept
+            Assert.All(W.Bots, b => Assert.IsType<CollectPurchasedItemsState>(b.State));
             W.Manager.MissionControlPlayer = null;   // the terminal is let go while Carol collects
 
             ship.shipLanded = false;
