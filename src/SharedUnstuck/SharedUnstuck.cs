@@ -230,8 +230,8 @@ namespace Lanbevik.SharedUnstuck
                 else
                 {
                     Vector3 g, snapped;
-                    // A. good-spot memory on a fresh event.
-                    if (r.rung == 0 && _goodSpot.TryGetValue(area, out g) && SampleNav(g, out snapped)) target = snapped;
+                    // A. good-spot memory on a fresh event, unless the bot stands on that spot.
+                    if (r.rung == 0 && _goodSpot.TryGetValue(area, out g) && SampleNav(g, out snapped) && (snapped - pos).sqrMagnitude >= 4f) target = snapped;
                     // B. nearest reachable node for this rung.
                     else if (TryFindNode(bot, pos, ship, r.failed, r.rung, out target)) { }
                     else { target = ship; shipHit = true; /* no rung worked: ship as last resort */ }
