@@ -35,14 +35,21 @@ namespace Lanbevik.LethalBotsWheel
                 case "mouse1": case "mb1": case "left": case "mouseleft": _k = Kind.MLeft; return;
                 case "mouse2": case "mb2": case "right": case "mouseright": _k = Kind.MRight; return;
             }
-            // Only a Key name counts: TryParse alone would also take a number such as "5" as
-            // whatever Key has that value.
-            if (Enum.TryParse(s, true, out Key parsed) && Array.Exists(Enum.GetNames(typeof(Key)), n => string.Equals(n, s, StringComparison.OrdinalIgnoreCase))) { _k = Kind.Keyboard; _key = parsed; return; }
+            if (TryParseKeyName(s, out Key parsed)) { _k = Kind.Keyboard; _key = parsed; return; }
             // Otherwise (typo, garbage value, unknown name), fall back to "no key" instead
             // of throwing.
             if (Plugin.Log != null) Plugin.Log.LogWarning("LethalBotsWheel: couldn't parse bind '" + s + "', disabling it.");
             // _key is left as it was; only _k decides behaviour, so a stale key is harmless.
             _k = Kind.None;
+        }
+
+        /// <summary>Parses a Key by its name alone, ignoring case. Only a name counts: TryParse alone
+        /// would also take a number such as "5" as whatever Key has that value.</summary>
+        internal static bool TryParseKeyName(string s, out Key key)
+        {
+            key = Key.None;
+            return Array.Exists(Enum.GetNames(typeof(Key)), n => string.Equals(n, s, StringComparison.OrdinalIgnoreCase))
+                && Enum.TryParse(s, true, out key);
         }
 
         /// <summary>True on the frame the bound key or button was pressed.</summary>

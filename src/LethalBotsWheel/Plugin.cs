@@ -74,8 +74,7 @@ namespace Lanbevik.LethalBotsWheel
             // Any name the earlier cases do not match is tried as a Unity Input System Key,
             // ignoring case; a number or "none" is no key name. If that also fails, the result is
             // the keyboard key V with a warning, so the open button is never left unset.
-            if (System.Enum.TryParse<Key>(s, true, out Key k) && k != Key.None
-                && System.Array.Exists(System.Enum.GetNames(typeof(Key)), n => string.Equals(n, s, System.StringComparison.OrdinalIgnoreCase))) { Mode = OpenMode.Keyboard; KbKey = k; }
+            if (Bind.TryParseKeyName(s, out Key k) && k != Key.None) { Mode = OpenMode.Keyboard; KbKey = k; }
             else { Log.LogWarning($"Couldn't parse OpenKey '{s}', defaulting to V."); Mode = OpenMode.Keyboard; KbKey = Key.V; }
         }
 
