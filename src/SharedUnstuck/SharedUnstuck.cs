@@ -261,7 +261,7 @@ namespace Lanbevik.SharedUnstuck
                 if ((target - pos).sqrMagnitude < 4f) { r.quietUntil = now + BackoffSeconds; r.lastTime = now; return false; }
 
                 // A ship teleport counts as outside; a node keeps the bot's current side.
-                bot.SyncTeleportLethalBot(target, shipHit ? (bool?)true : ((EnemyAI)bot).isOutside, (EntranceTeleport)null, false, 0f, false, false);
+                bot.SyncTeleportLethalBot(target, shipHit ? true : bot.isOutside, null, false, 0f, false, false);
 
                 r.lastTime = now;
                 r.lastTarget = target;
@@ -317,7 +317,7 @@ namespace Lanbevik.SharedUnstuck
             if (rm != null)
             {
                 // Nodes on the bot's own side (outside/inside) come first.
-                if (((EnemyAI)bot).isOutside) { AddNodes(rm.outsideAINodes); AddNodes(rm.insideAINodes); }
+                if (bot.isOutside) { AddNodes(rm.outsideAINodes); AddNodes(rm.insideAINodes); }
                 else { AddNodes(rm.insideAINodes); AddNodes(rm.outsideAINodes); }
             }
             if (_cand.Count == 0) return false;
@@ -326,7 +326,7 @@ namespace Lanbevik.SharedUnstuck
             // all fail.
             if (!SampleNav(from, out fromSnapped)) fromSnapped = from;
             float shipDist2 = (from - ship).sqrMagnitude;
-            float drift = ShipwardSlack; drift *= drift;
+            float drift = ShipwardSlack * ShipwardSlack;
             // A stable order is not guaranteed among equally distant nodes, so the own-side-first
             // order only survives where distances differ.
             _cand.Sort((a, b) => (a - from).sqrMagnitude.CompareTo((b - from).sqrMagnitude));
