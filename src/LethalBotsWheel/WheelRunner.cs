@@ -329,13 +329,8 @@ namespace Lanbevik.LethalBotsWheel
                 var all = WalkieTalkie.allWalkieTalkies;
                 if (all != null)
                     foreach (var wt in all)
-                        if (wt != null)
-                        {
-                            // Cast to the base item type to read isBeingUsed and playerHeldBy. The
-                            // walkie must be switched on and held by this exact player.
-                            var gw = (GrabbableObject)wt;
-                            if (gw.isBeingUsed && gw.playerHeldBy == p) return true;
-                        }
+                        // The walkie must be switched on and held by this exact player.
+                        if (wt != null && wt.isBeingUsed && wt.playerHeldBy == p) return true;
             }
             catch { }
             // Second pass over the player's own slots, in case the global walkie list is missing
@@ -359,7 +354,7 @@ namespace Lanbevik.LethalBotsWheel
         {
             // A bot counts as alive only if both its AI is not dead and its player body is not
             // dead; the two are tracked separately.
-            return b != null && !((EnemyAI)b).isEnemyDead && b.NpcController != null
+            return b != null && !b.isEnemyDead && b.NpcController != null
                    && b.NpcController.Npc != null && !b.NpcController.Npc.isPlayerDead;
         }
 
@@ -781,7 +776,7 @@ namespace Lanbevik.LethalBotsWheel
                 return s[(StableHash(SafeName(bot)) & 0x7FFFFFFF) % s.Length];
             return fallback;
         }
-        private static System.Reflection.MethodInfo _radioBridge;
+        private static MethodInfo _radioBridge;
         private static bool _radioBridgeResolved;
 
         // Asks the LethalBotsCommands mod (when loaded) to put this bot on radio.
@@ -951,7 +946,7 @@ namespace Lanbevik.LethalBotsWheel
         // ---------------- delivery latch ----------------
         /// <summary>Static latch on CollectPurchasedItemsState (the backing field of its
         /// CollectDeliveredItems property), set by reflection. Resolved once.</summary>
-        private static System.Reflection.FieldInfo _collectLatchField;
+        private static FieldInfo _collectLatchField;
         private static bool _collectLatchResolved;
         private static void SetCollectLatch(bool v)
         {
@@ -964,7 +959,7 @@ namespace Lanbevik.LethalBotsWheel
                 {
                     _collectLatchField = typeof(CollectPurchasedItemsState).GetField(
                         "<CollectDeliveredItems>k__BackingField",
-                        System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+                        BindingFlags.Static | BindingFlags.NonPublic);
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("[wheel] collect-latch reflect failed: " + e.Message); }
                 if (_collectLatchField == null)
@@ -1193,12 +1188,12 @@ namespace Lanbevik.LethalBotsWheel
             if (lp == null || targets == null || targets.Length == 0) return;
             var bot = NearestBot(targets);
             if (bot == null || bot.NpcController == null || bot.NpcController.Npc == null) return;
-            var npcC = bot.NpcController.Npc;
-            var pos = npcC.transform.position;
+            var npc = bot.NpcController.Npc;
+            var pos = npc.transform.position;
             lp.TeleportPlayer(pos, false, 0f, false, true);
             // match WHICH floor the bot stands on, and clear the elevator / ship-room
             // flags left over from where the player stood before
-            bool botInside = npcC.isInsideFactory;
+            bool botInside = npc.isInsideFactory;
             // The player's location flags are set by hand after the teleport so that they match
             // the bot's floor.
             lp.isInElevator = false;
