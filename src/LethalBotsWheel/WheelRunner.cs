@@ -69,8 +69,8 @@ namespace Lanbevik.LethalBotsWheel
         private static readonly LethalBotAI[] Empty = new LethalBotAI[0];
 
         // ---------------- range check ----------------
-        private int _ttfFrame = -1;
-        private bool _ttfCache;
+        private int _tooFarFrame = -1;
+        private bool _tooFarCache;
 
         // ---------------- auto-task (dead player) ------------------------------
         private const int TASK_SCAVENGE = 1, TASK_HAUL = 2;
@@ -283,10 +283,10 @@ namespace Lanbevik.LethalBotsWheel
             // The result is cached for the frame number, because OnGUI calls SlotDisabled for
             // every button several times per frame and each call would otherwise resolve targets
             // and scan walkies.
-            if (Time.frameCount == _ttfFrame) return _ttfCache;
-            _ttfFrame = Time.frameCount;
-            _ttfCache = ComputeTargetTooFar();
-            return _ttfCache;
+            if (Time.frameCount == _tooFarFrame) return _tooFarCache;
+            _tooFarFrame = Time.frameCount;
+            _tooFarCache = ComputeTargetTooFar();
+            return _tooFarCache;
         }
 
         private bool ComputeTargetTooFar()
@@ -921,7 +921,7 @@ namespace Lanbevik.LethalBotsWheel
             // The cursor accumulates mouse deltas with y up, while screen space has y down, so y
             // is flipped before taking the angle.
             var screenSel = new Vector2(_sel.x, -_sel.y);
-            var nowDeg = Mathf.Atan2(screenSel.y, screenSel.x);
+            var cursorRad = Mathf.Atan2(screenSel.y, screenSel.x);
             int n = Cur().Count;
             int best = 0; float bestD = float.MaxValue;
             for (int i = 0; i < n; i++)
@@ -932,7 +932,7 @@ namespace Lanbevik.LethalBotsWheel
                 float ang = 2f * Mathf.PI * i / n - Mathf.PI / 2f;
                 // DeltaAngle wraps the difference into -180..180, so a cursor just left of the top
                 // still counts as nearest to button 0 rather than to the last button.
-                float d = Mathf.Abs(Mathf.DeltaAngle(ang * Mathf.Rad2Deg, nowDeg * Mathf.Rad2Deg));
+                float d = Mathf.Abs(Mathf.DeltaAngle(ang * Mathf.Rad2Deg, cursorRad * Mathf.Rad2Deg));
                 if (d < bestD) { bestD = d; best = i; }
             }
             // A disabled button can't be selected — skip straight to "Cancel".
@@ -1318,7 +1318,7 @@ namespace Lanbevik.LethalBotsWheel
             return null;
         }
 
-        private void Rect2(Rect r) { GUI.DrawTexture(r, _solid); }
+        private void DrawSolid(Rect r) { GUI.DrawTexture(r, _solid); }
 
         /// <summary>Label that shrinks its font until the text fits maxW (no ellipsis).</summary>
         private void DrawFit(Rect rect, string text, GUIStyle style, float maxW, int baseSize, bool shadow)
@@ -1450,7 +1450,7 @@ namespace Lanbevik.LethalBotsWheel
 
             var oldColor = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.15f); // subtle background tint
-            Rect2(new Rect(0, 0, Screen.width, Screen.height));
+            DrawSolid(new Rect(0, 0, Screen.width, Screen.height));
 
             var center = new Vector2(Screen.width / 2f, Screen.height / 2f);
             float r = Plugin.Instance.cRadius.Value;
@@ -1476,10 +1476,10 @@ namespace Lanbevik.LethalBotsWheel
                     GUI.matrix = saved;
                 }
 
-                float W        = r * 0.78f;                                  // button radius
+                float buttonR  = r * 0.78f;                                  // button radius
                 // Text width comes from the chord of a 22.5° half-slice. Example: radius 160 gives
-                // W = 124.8 and fitW ≈ 1.6 × 124.8 × 0.383 ≈ 76.4.
-                float fitW     = 1.6f * W * Mathf.Sin(Mathf.PI / 8f);        // text fit width
+                // buttonR = 124.8 and fitW ≈ 1.6 × 124.8 × 0.383 ≈ 76.4.
+                float fitW     = 1.6f * buttonR * Mathf.Sin(Mathf.PI / 8f);  // text fit width
                 float boxW     = fitW + 24f, boxH = 42f;                     // button rect
                 float numLen   = (r + 55f) * 0.9f;                           // number radius
                 // The number badge scales with the wheel but is clamped to 26–40 px. Example:
@@ -1494,7 +1494,7 @@ namespace Lanbevik.LethalBotsWheel
                 {
                     float ang = 2f * Mathf.PI * i / max - Mathf.PI / 2f;
                     u = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang));
-                    pos = center + u * W;
+                    pos = center + u * buttonR;
                     bRect = new Rect(pos.x - boxW / 2f, pos.y - boxH / 2f, boxW, boxH);
                     bool disabled = SlotDisabled(page[i]);
                     bool sel = i == _selIndex && !disabled;
@@ -1521,7 +1521,7 @@ namespace Lanbevik.LethalBotsWheel
                     fr = new Rect(pos.x - pillW / 2f, pos.y - pillH / 2f, pillW, pillH);
                     bool sel = i == _selIndex;
                     GUI.color = sel ? new Color(0.95f, 0.68f, 0.28f, 0.97f) : new Color(0.1f, 0.08f, 0.05f, 0.92f);
-                    Rect2(fr);
+                    DrawSolid(fr);
                     GUI.color = Color.white;
                     GUI.Label(fr, page[i].Name, sel ? _pillSel : _pillDark);
                 }
@@ -1541,9 +1541,9 @@ namespace Lanbevik.LethalBotsWheel
                 float bigC = Mathf.Max(6f, Plugin.Instance.cCursorSize.Value);
                 float smallC = bigC * 0.6f;
                 GUI.color = new Color(0f, 0f, 0f, 0.8f);
-                Rect2(new Rect(cur.x - bigC / 2, cur.y - bigC / 2, bigC, bigC));
+                DrawSolid(new Rect(cur.x - bigC / 2, cur.y - bigC / 2, bigC, bigC));
                 GUI.color = new Color(0.97f, 0.97f, 0.97f, 0.95f);
-                Rect2(new Rect(cur.x - smallC / 2, cur.y - smallC / 2, smallC, smallC));
+                DrawSolid(new Rect(cur.x - smallC / 2, cur.y - smallC / 2, smallC, smallC));
             }
             GUI.color = Color.white;
 
@@ -1567,11 +1567,11 @@ namespace Lanbevik.LethalBotsWheel
                 }
             }
             // hint line: scroll / next-target key and, when there are pages, the next-page key
-            float cfg = Plugin.Instance.cCenterScale != null ? Plugin.Instance.cCenterScale.Value : 1f;
+            float textScale = Plugin.Instance.cCenterScale != null ? Plugin.Instance.cCenterScale.Value : 1f;
             // The centre text scale is clamped to 0.5–3 so a config typo can't make the labels
             // vanish or fill the screen.
-            if (cfg < 0.5f) cfg = 0.5f;
-            if (cfg > 3f) cfg = 3f;
+            if (textScale < 0.5f) textScale = 0.5f;
+            if (textScale > 3f) textScale = 3f;
             float fitTarget = (r + 55f) * 0.62f;
             float fitLabel  = (r + 55f) * 0.58f;
             string counter = "<color=#7C8AA0>TARGET</color> <color=#B9E8F5>" + (_tIdx + 1)
@@ -1591,11 +1591,11 @@ namespace Lanbevik.LethalBotsWheel
             { if (hint.Length > 0) hint += "   <color=#3A424D>·</color>   ";
               hint += "<color=#6A7480>" + nxtp + "</color> <color=#464F5A>page</color>"; }
             _center.normal.textColor = _selIndex < 0 ? new Color(0.91f, 0.95f, 1f) : new Color(0.55f, 0.86f, 0.62f);
-            DrawFit(new Rect(center.x - 175f, center.y - 66f, 350f, 42f), main, _center, fitTarget, Mathf.RoundToInt(27f * cfg), true);
-            DrawFit(new Rect(center.x - 175f, center.y - 26f, 350f, 30f), "◄  " + targetStr + "  ►", _sub, fitLabel, Mathf.RoundToInt(19f * cfg), true);
-            DrawFit(new Rect(center.x - 175f, center.y + 8f, 350f, 22f), counter, _status, fitTarget, Mathf.RoundToInt(13f * cfg), false);
+            DrawFit(new Rect(center.x - 175f, center.y - 66f, 350f, 42f), main, _center, fitTarget, Mathf.RoundToInt(27f * textScale), true);
+            DrawFit(new Rect(center.x - 175f, center.y - 26f, 350f, 30f), "◄  " + targetStr + "  ►", _sub, fitLabel, Mathf.RoundToInt(19f * textScale), true);
+            DrawFit(new Rect(center.x - 175f, center.y + 8f, 350f, 22f), counter, _status, fitTarget, Mathf.RoundToInt(13f * textScale), false);
             if (hint.Length > 0)
-                DrawFit(new Rect(center.x - 175f, center.y + 30f, 350f, 20f), hint, _status, fitTarget, Mathf.RoundToInt(11f * cfg), false);
+                DrawFit(new Rect(center.x - 175f, center.y + 30f, 350f, 20f), hint, _status, fitTarget, Mathf.RoundToInt(11f * textScale), false);
 
             GUI.color = oldColor;
         }
