@@ -261,7 +261,7 @@ namespace Lanbevik.SharedUnstuck
                 if ((target - pos).sqrMagnitude < 4f) { r.quietUntil = now + BackoffSeconds; r.lastTime = now; return false; }
 
                 // A ship teleport counts as outside; a node keeps the bot's current side.
-                bot.SyncTeleportLethalBot(target, shipHit ? true : bot.isOutside, null, false, 0f, false, false);
+                bot.SyncTeleportLethalBot(target, shipHit || bot.isOutside, null, false, 0f, false, false);
 
                 r.lastTime = now;
                 r.lastTarget = target;
