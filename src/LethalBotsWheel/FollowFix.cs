@@ -2,8 +2,10 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using GameNetcode = GameNetcodeStuff;
-using Lth = LethalBots;
+using GameNetcodeStuff;
+using LethalBots.AI;
+using LethalBots.AI.AIStates;
+using LethalBots.Managers;
 
 namespace Lanbevik.LethalBotsWheel
 {
@@ -24,7 +26,7 @@ namespace Lanbevik.LethalBotsWheel
             {
                 // The parameter types pin the (float,int,int) overload; if it is absent, nothing
                 // is patched and the bot's line-of-sight check stays as it was.
-                MethodInfo mi = AccessTools.Method(typeof(Lth.AI.LethalBotAI), "CheckLOSForTarget",
+                MethodInfo mi = AccessTools.Method(typeof(LethalBotAI), "CheckLOSForTarget",
                     new Type[] { typeof(float), typeof(int), typeof(int) });
                 if (mi == null)
                 {
@@ -45,8 +47,8 @@ namespace Lanbevik.LethalBotsWheel
             }
         }
 
-        private static void CheckLOSForTarget_Postfix(Lth.AI.LethalBotAI __instance,
-            ref GameNetcode.PlayerControllerB __result)
+        private static void CheckLOSForTarget_Postfix(LethalBotAI __instance,
+            ref PlayerControllerB __result)
         {
             try
             {
@@ -58,16 +60,16 @@ namespace Lanbevik.LethalBotsWheel
                 if (__instance == null) return;
 
                 // Only the get-close-to-player flow, and only for a target in the bot's own group.
-                if (!(__instance.State is Lth.AI.AIStates.GetCloseToPlayerState)) return;
+                if (!(__instance.State is GetCloseToPlayerState)) return;
 
                 // Only the bot's current target may be substituted, never any other player, so a
                 // stray group member is never picked up.
-                GameNetcode.PlayerControllerB target = __instance.targetPlayer;
+                PlayerControllerB target = __instance.targetPlayer;
                 if (target == null) return;
-                GameNetcode.PlayerControllerB self = __instance.NpcController == null ? null : __instance.NpcController.Npc;
+                PlayerControllerB self = __instance.NpcController == null ? null : __instance.NpcController.Npc;
                 if (self == null) return;
 
-                Lth.Managers.GroupManager gm = Lth.Managers.GroupManager.Instance;
+                GroupManager gm = GroupManager.Instance;
                 if (gm == null || !gm.ArePlayersInSameGroup(self, target)) return;
 
                 // Writing through the ref __result replaces the original's return value for the
