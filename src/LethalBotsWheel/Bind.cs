@@ -14,7 +14,7 @@ namespace Lanbevik.LethalBotsWheel
     internal class Bind
     {
         private enum Kind { None, Keyboard, MForward, MBack, MMiddle, MLeft, MRight }
-        private Kind _k = Kind.None;
+        private Kind _kind = Kind.None;
         private Key _key = Key.None;
 
         /// <summary>Parses e.g. "mouse5", "middle", or any Input System key name (W, F1..F12, ...).
@@ -28,19 +28,19 @@ namespace Lanbevik.LethalBotsWheel
             {
                 // The mouse aliases are checked before Enum.TryParse, so a name here never reaches
                 // the Key enum even if it could parse as one.
-                case "": case "none": case "off": _k = Kind.None; return;
-                case "mouse5": case "mb5": case "forward": case "forwardbutton": _k = Kind.MForward; return;
-                case "mouse4": case "mb4": case "back": case "backbutton": _k = Kind.MBack; return;
-                case "mouse3": case "mb3": case "middle": case "middlebutton": case "mousemiddle": _k = Kind.MMiddle; return;
-                case "mouse1": case "mb1": case "left": case "mouseleft": _k = Kind.MLeft; return;
-                case "mouse2": case "mb2": case "right": case "mouseright": _k = Kind.MRight; return;
+                case "": case "none": case "off": _kind = Kind.None; return;
+                case "mouse5": case "mb5": case "forward": case "forwardbutton": _kind = Kind.MForward; return;
+                case "mouse4": case "mb4": case "back": case "backbutton": _kind = Kind.MBack; return;
+                case "mouse3": case "mb3": case "middle": case "middlebutton": case "mousemiddle": _kind = Kind.MMiddle; return;
+                case "mouse1": case "mb1": case "left": case "mouseleft": _kind = Kind.MLeft; return;
+                case "mouse2": case "mb2": case "right": case "mouseright": _kind = Kind.MRight; return;
             }
-            if (TryParseKeyName(s, out Key parsed)) { _k = Kind.Keyboard; _key = parsed; return; }
+            if (TryParseKeyName(s, out Key parsed)) { _kind = Kind.Keyboard; _key = parsed; return; }
             // Otherwise (typo, garbage value, unknown name), fall back to "no key" instead
             // of throwing.
             if (Plugin.Log != null) Plugin.Log.LogWarning("LethalBotsWheel: couldn't parse bind '" + s + "', disabling it.");
-            // _key is left as it was; only _k decides behaviour, so a stale key is harmless.
-            _k = Kind.None;
+            // _key is left as it was; only _kind decides behaviour, so a stale key is harmless.
+            _kind = Kind.None;
         }
 
         /// <summary>Parses a Key by its name alone, ignoring case. Only a name counts: TryParse alone
@@ -57,7 +57,7 @@ namespace Lanbevik.LethalBotsWheel
         {
             // Mouse.current or Keyboard.current can be null when no such device is attached; each
             // case then reports not pressed instead of throwing.
-            switch (_k)
+            switch (_kind)
             {
                 case Kind.MForward: { var m = Mouse.current; return m != null && m.forwardButton.wasPressedThisFrame; }
                 case Kind.MBack: { var m = Mouse.current; return m != null && m.backButton.wasPressedThisFrame; }
@@ -74,7 +74,7 @@ namespace Lanbevik.LethalBotsWheel
         {
             // Returning null for Kind.None lets the HUD tell a disabled bind apart from a real
             // label.
-            switch (_k)
+            switch (_kind)
             {
                 case Kind.MForward: return "Mouse5";
                 case Kind.MBack: return "Mouse4";
