@@ -47,21 +47,21 @@ namespace Lanbevik.LethalBotsWheel
         private int _page;
 
         // ------------------------------------------------------------------ targets
-        private enum TKind { All, Nearest, Named }
+        private enum TargetKind { All, Nearest, Named }
         private struct Target
         {
-            public TKind Kind;
+            public TargetKind Kind;
             public string Name;   // owner-set name for Named (whose bot), else null
             public string Label;  // display
         }
         private readonly List<Target> _targets = new List<Target>();
-        private int _tIdx;
-        private TKind _savedKind = TKind.All;
+        private int _targetIndex;
+        private TargetKind _savedKind = TargetKind.All;
         private string _savedName;
 
         // ------------------------------------------------------------------ state
         private bool _open;
-        private Vector2 _sel;
+        private Vector2 _cursor;
         private int _selIndex = -1;
         private float _lastScroll;
         private readonly List<InputActionMap> _suspended = new List<InputActionMap>();
@@ -158,7 +158,7 @@ namespace Lanbevik.LethalBotsWheel
             });
         }
 
-        private List<Cmd> Cur() { return _pages[Mathf.Clamp(_page, 0, _pages.Count - 1)]; }
+        private List<Cmd> CurrentPage() { return _pages[Mathf.Clamp(_page, 0, _pages.Count - 1)]; }
 
         // ------------------------------------------------------------------ helpers
         private PlayerControllerB LocalPlayer()
@@ -210,10 +210,10 @@ namespace Lanbevik.LethalBotsWheel
         {
             if (c.PlayerBound && LocalDead())
                 return c.Name + " needs you alive.";
-            // The bounds check guards _tIdx when the targets list is empty or has been rebuilt
+            // The bounds check guards _targetIndex when the targets list is empty or has been rebuilt
             // since.
-            if (c.NoAllBots && _tIdx >= 0 && _tIdx < _targets.Count
-                && _targets[_tIdx].Kind == TKind.All)
+            if (c.NoAllBots && _targetIndex >= 0 && _targetIndex < _targets.Count
+                && _targets[_targetIndex].Kind == TargetKind.All)
                 return c.Name + " can't target All Bots. Pick one bot.";
             if (RangeGatedNow(c) && TargetTooFar())
                 return RangeReason(c);
@@ -270,8 +270,8 @@ namespace Lanbevik.LethalBotsWheel
         {
             if (c.PlayerBound && LocalDead()) return true;
             if (RangeGatedNow(c) && TargetTooFar()) return true;
-            if (c.NoAllBots && _tIdx >= 0 && _tIdx < _targets.Count
-                && _targets[_tIdx].Kind == TKind.All)
+            if (c.NoAllBots && _targetIndex >= 0 && _targetIndex < _targets.Count
+                && _targets[_targetIndex].Kind == TargetKind.All)
                 return true;
             return false;
         }
@@ -491,11 +491,11 @@ namespace Lanbevik.LethalBotsWheel
             // virtual cursor
             if (mouse != null)
             {
-                _sel += mouse.delta.ReadValue();
+                _cursor += mouse.delta.ReadValue();
                 float maxR = CursorMaxR();
                 // Clamps the accumulated cursor onto a circle of radius maxR while keeping its
                 // direction, so it can't drift off-screen and take a long pull to come back.
-                if (_sel.magnitude > maxR) _sel = _sel * (maxR / _sel.magnitude);
+                if (_cursor.magnitude > maxR) _cursor = _cursor * (maxR / _cursor.magnitude);
             }
 
             // switch target by scroll wheel
@@ -511,7 +511,7 @@ namespace Lanbevik.LethalBotsWheel
                     if (Plugin.Instance.cInvertScroll.Value) step = -step;
                     // Adding _targets.Count before the modulo keeps the index non-negative when
                     // stepping back from 0, because C# % can return negatives.
-                    _tIdx = (_tIdx + step + _targets.Count) % _targets.Count;
+                    _targetIndex = (_targetIndex + step + _targets.Count) % _targets.Count;
                     _lastScroll = Time.unscaledTime;
                     RememberTarget();
                 }
@@ -521,9 +521,9 @@ namespace Lanbevik.LethalBotsWheel
             if (_targets.Count > 0)
             {
                 if (Plugin.Instance.bindNextTarget.Pressed())
-                { _tIdx = (_tIdx + 1) % _targets.Count; RememberTarget(); }
+                { _targetIndex = (_targetIndex + 1) % _targets.Count; RememberTarget(); }
                 if (Plugin.Instance.bindPrevTarget.Pressed())
-                { _tIdx = (_tIdx - 1 + _targets.Count) % _targets.Count; RememberTarget(); }
+                { _targetIndex = (_targetIndex - 1 + _targets.Count) % _targets.Count; RememberTarget(); }
             }
 
             // switch page (rebindable)
@@ -541,7 +541,7 @@ namespace Lanbevik.LethalBotsWheel
             int num = NumberPressed(kb);
             // The range check against the current page's count keeps the digit keys 1..8 from
             // firing past the end of a shorter page, such as page 3 with one button.
-            if (num >= 1 && num <= Cur().Count)
+            if (num >= 1 && num <= CurrentPage().Count)
             {
                 Fire(num - 1);
                 // Fire has already run, so clearing the selection stops the close path below from
@@ -574,7 +574,7 @@ namespace Lanbevik.LethalBotsWheel
             // The order matters: the rotations are captured before input is suspended, and
             // LateUpdate restores these values every frame while the wheel is open.
             _open = true;
-            _sel = Vector2.zero;
+            _cursor = Vector2.zero;
             _selIndex = -1;
             if (_page < 0 || _page >= _pages.Count) _page = 0;
             _bodyTf = lp.transform;
@@ -590,10 +590,10 @@ namespace Lanbevik.LethalBotsWheel
             // while dead, default to the owned bot being spectated
             LethalBotAI specBot = dead ? SpectatedOwnedBot(lp) : null;
             string specName = specBot != null ? SafeName(specBot) : null;
-            _targets.Add(new Target { Kind = TKind.All,     Label = "All Bots" });
+            _targets.Add(new Target { Kind = TargetKind.All,     Label = "All Bots" });
             // "Nearest" is left out while dead, since it measures from the local player's body.
             if (!dead)
-                _targets.Add(new Target { Kind = TKind.Nearest, Label = "Nearest" });
+                _targets.Add(new Target { Kind = TargetKind.Nearest, Label = "Nearest" });
             var bots = OwnedBots();
             int specIdx = -1;
             for (int i = 0; i < bots.Length; i++)
@@ -602,7 +602,7 @@ namespace Lanbevik.LethalBotsWheel
                 bool isSpec = specName != null && string.Equals(nm, specName, StringComparison.OrdinalIgnoreCase);
                 // Records where the spectated bot will land in the list, before it is added.
                 if (isSpec) specIdx = _targets.Count;
-                _targets.Add(new Target { Kind = TKind.Named, Name = nm,
+                _targets.Add(new Target { Kind = TargetKind.Named, Name = nm,
                     Label = isSpec ? ("Spectating (" + nm + ")") : nm });
             }
 
@@ -611,20 +611,20 @@ namespace Lanbevik.LethalBotsWheel
             if (specIdx >= 0)
             {
                 // Spectating wins over both the remembered target and the gaze target.
-                _tIdx = specIdx;   // spectating overrides: target the bot you're watching
+                _targetIndex = specIdx;   // spectating overrides: target the bot you're watching
                 return;
             }
-            _tIdx = 0;
+            _targetIndex = 0;
             // Restores the last choice by kind, and for named bots by case-insensitive name. If no
             // entry matches, the index stays at 0 ("All Bots").
             for (int i = 0; i < _targets.Count; i++)
             {
                 var t = _targets[i];
                 if (t.Kind != _savedKind) continue;
-                if (t.Kind == TKind.Named
+                if (t.Kind == TargetKind.Named
                     && !string.Equals(t.Name, _savedName, StringComparison.OrdinalIgnoreCase))
                     continue;
-                _tIdx = i;
+                _targetIndex = i;
                 break;
             }
 
@@ -637,10 +637,10 @@ namespace Lanbevik.LethalBotsWheel
             string gn = SafeName(gaze);
             for (int i = 0; i < _targets.Count; i++)
             {
-                if (_targets[i].Kind == TKind.Named
+                if (_targets[i].Kind == TargetKind.Named
                     && string.Equals(_targets[i].Name, gn, StringComparison.OrdinalIgnoreCase))
                 {
-                    _tIdx = i;
+                    _targetIndex = i;
                     return;
                 }
             }
@@ -697,8 +697,8 @@ namespace Lanbevik.LethalBotsWheel
         /// <summary>Remember the current target (persists for next open in this session).</summary>
         private void RememberTarget()
         {
-            if (_tIdx < 0 || _tIdx >= _targets.Count) return;
-            var t = _targets[_tIdx];
+            if (_targetIndex < 0 || _targetIndex >= _targets.Count) return;
+            var t = _targets[_targetIndex];
             _savedKind = t.Kind;
             // Name is null for All and Nearest, so a later match compares on kind alone.
             _savedName = t.Name;  // null for All/Nearest
@@ -804,7 +804,7 @@ namespace Lanbevik.LethalBotsWheel
 
         private void Fire(int idx)
         {
-            var page = Cur();
+            var page = CurrentPage();
             if (idx < 0 || idx >= page.Count) return;
             // A disabled command shows its reason instead of running, so a click never silently
             // does nothing.
@@ -864,10 +864,10 @@ namespace Lanbevik.LethalBotsWheel
             var all = OwnedBots();
             // An index out of range, such as an empty list before the first open, falls back to
             // all owned bots.
-            if (_tIdx < 0 || _tIdx >= _targets.Count) return all;
-            var t = _targets[_tIdx];
-            if (t.Kind == TKind.All) return all;
-            if (t.Kind == TKind.Nearest)
+            if (_targetIndex < 0 || _targetIndex >= _targets.Count) return all;
+            var t = _targets[_targetIndex];
+            if (t.Kind == TargetKind.All) return all;
+            if (t.Kind == TargetKind.Nearest)
             {
                 var nearest = NearestBot(all);
                 return nearest != null ? new LethalBotAI[] { nearest } : Empty;
@@ -916,13 +916,13 @@ namespace Lanbevik.LethalBotsWheel
             // Example: radius 160 gives (160 + 55) * 0.46 ≈ 98.9 px from centre before a button
             // can be selected.
             float enterR = Mathf.Max(Plugin.Instance.cDeadzone.Value, (r + 55f) * 0.46f);
-            if (_sel.magnitude < enterR) { _selIndex = -1; return; }
+            if (_cursor.magnitude < enterR) { _selIndex = -1; return; }
 
             // The cursor accumulates mouse deltas with y up, while screen space has y down, so y
             // is flipped before taking the angle.
-            var screenSel = new Vector2(_sel.x, -_sel.y);
+            var screenSel = new Vector2(_cursor.x, -_cursor.y);
             var cursorRad = Mathf.Atan2(screenSel.y, screenSel.x);
-            int n = Cur().Count;
+            int n = CurrentPage().Count;
             int best = 0; float bestD = float.MaxValue;
             for (int i = 0; i < n; i++)
             {
@@ -936,7 +936,7 @@ namespace Lanbevik.LethalBotsWheel
                 if (d < bestD) { bestD = d; best = i; }
             }
             // A disabled button can't be selected — skip straight to "Cancel".
-            var page = Cur();
+            var page = CurrentPage();
             // A disabled button leaves nothing selected, which shows "Cancel" and keeps the
             // close-to-fire path from running a command that would only show a notice.
             if (best >= 0 && best < page.Count && SlotDisabled(page[best])) _selIndex = -1;
@@ -1454,7 +1454,7 @@ namespace Lanbevik.LethalBotsWheel
 
             var center = new Vector2(Screen.width / 2f, Screen.height / 2f);
             float r = Plugin.Instance.cRadius.Value;
-            var page = Cur();
+            var page = CurrentPage();
             int max = page.Count;
 
             EnsureWheels();
@@ -1529,7 +1529,7 @@ namespace Lanbevik.LethalBotsWheel
 
             // cursor (free roam: cap = panel edge, capped by screen half)
             float maxR = CursorMaxR();
-            var acc = _sel;
+            var acc = _cursor;
             if (acc.magnitude > maxR) acc = acc * (maxR / acc.magnitude);
             // Screen y grows downward, so the cursor's y is subtracted, matching the flip done in
             // RecomputeSelection.
@@ -1552,10 +1552,10 @@ namespace Lanbevik.LethalBotsWheel
             // Max with 1 keeps the counter from showing "/ 0" before any targets exist.
             int total = Mathf.Max(1, _targets.Count);
             string targetStr = "All Bots";
-            if (_tIdx >= 0 && _tIdx < _targets.Count)
+            if (_targetIndex >= 0 && _targetIndex < _targets.Count)
             {
-                var t = _targets[_tIdx];
-                if (t.Kind == TKind.Nearest)
+                var t = _targets[_targetIndex];
+                if (t.Kind == TargetKind.Nearest)
                 {
                     // 'Nearest (<first name>)', or 'Nearest (none)' when no bot is alive.
                     var nb = NearestBot(OwnedBots());
@@ -1574,7 +1574,7 @@ namespace Lanbevik.LethalBotsWheel
             if (textScale > 3f) textScale = 3f;
             float fitTarget = (r + 55f) * 0.62f;
             float fitLabel  = (r + 55f) * 0.58f;
-            string counter = "<color=#7C8AA0>TARGET</color> <color=#B9E8F5>" + (_tIdx + 1)
+            string counter = "<color=#7C8AA0>TARGET</color> <color=#B9E8F5>" + (_targetIndex + 1)
                            + " / " + total + "</color>";
             if (_pages.Count > 1)
                 counter += "    <color=#55606E>·</color>    <color=#7C8AA0>PAGE</color> <color=#B9E8F5>"
